@@ -130,7 +130,7 @@ namespace QuavoVel
             // configurationPath points to EPBatchFacility.xml,
             //   which is the same folder as the executable
             string appPath = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.ToString();
-            configurationPath = appPath + "\\EPBatchFacility.xml";
+            configurationPath = Path.Combine(appPath, "EPBatchFacility.xml");
         }
 
         private int GetStatus()
