@@ -184,11 +184,11 @@ namespace QuavoVel
                             // if same type, it is a restart that applies to me
                             if (procRunning)
                             {
-                                returnCode = ((int)ReturnCode.PROCESS_RUNNING);
+                                returnCode = Math.Max(returnCode, (int)ReturnCode.PROCESS_RUNNING);
                             }
                             else
                             {
-                                returnCode = ((int)ReturnCode.RESTART_PENDING);
+                                returnCode = Math.Max(returnCode, (int)ReturnCode.RESTART_PENDING);
                             }
                         }
                         else
@@ -198,14 +198,12 @@ namespace QuavoVel
                             if (!procRunning)
                             {
                                 // A different type whose process is still alive leaves the result
-                                // at NO_RESTART_PENDING.
-                                returnCode = ((int)ReturnCode.RESTART_PENDING_FOR_OTHER_TYPE);
+                                // as it is.
+                                returnCode = Math.Max(returnCode, (int)ReturnCode.RESTART_PENDING_FOR_OTHER_TYPE);
                             }
                         }
-                        // Stop at the first process whose entries include this command. Dictionary
-                        // order decides which one that is, so only one matching entry is ever
-                        // weighed.
-                        break;
+                        // Every entry is weighed and the highest code wins, so a blocking command
+                        // outranks this command's own state and a running process a pending restart.
                     }
                     else
                     {
@@ -224,16 +222,12 @@ namespace QuavoVel
                             try
                             {
                                 Process proc = Process.GetProcessById(procId);
-                                returnCode = ((int)ReturnCode.BLOCKING_COMMAND_RUNNING);
+                                returnCode = Math.Max(returnCode, (int)ReturnCode.BLOCKING_COMMAND_RUNNING);
                             }
                             catch
                             {
-                                returnCode = ((int)ReturnCode.RESTART_PENDING_FOR_BLOCKING_COMMAND);
+                                returnCode = Math.Max(returnCode, (int)ReturnCode.RESTART_PENDING_FOR_BLOCKING_COMMAND);
                             }
-                            // A blocking entry reached before this command's own entry ends the
-                            // search, so the command's own restart state is not reported in that
-                            // case.
-                            break;
                         }
                     }
                 }
@@ -256,10 +250,10 @@ namespace QuavoVel
 
         private void PopulateProcTrack(OracleConnection dbConnection)
         {
-            OracleCommand selectCmd = dbConnection.CreateCommand();
+            using OracleCommand selectCmd = dbConnection.CreateCommand();
             selectCmd.CommandText = "SELECT PROCNAME, PROCID, INFOTEXT, INFOID FROM AT_PROCTRACK";
 
-            OracleDataReader reader = selectCmd.ExecuteReader();
+            using OracleDataReader reader = selectCmd.ExecuteReader();
             string procName = string.Empty;
             string infoText = string.Empty;
             string infoID = string.Empty;

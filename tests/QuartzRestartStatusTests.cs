@@ -88,6 +88,16 @@ namespace QuavoVel.Tests
         }
 
         [Theory]
+        [InlineData("CIMSYNCPKBF", 9006, "Blocking command is currently running")]
+        [InlineData("CIMDATRM", 9002, "Command is currently running")]
+        public void EveryEntryIsWeighed(string liveProcName, int code, string line)
+        {
+            Table("CIMDATRM", Dead, "JOBNAME", "DATA", liveProcName, Live, "JOBNAME", "DATA");
+
+            Assert.Equal((code, line + Environment.NewLine), Status("CIMDATRM", "data"));
+        }
+
+        [Theory]
         [InlineData("quartz", "db", "PLANNING")]
         [InlineData("quartz", "db", "CIMSYNCPKBF", "CIMSYNCPKBF", "data")]
         public void ArgumentMissing(params string[] args)

@@ -1,6 +1,7 @@
 // Stand-in for the Oracle driver and its database server together: the program's SQL runs as given
 // on the SQLite database file that the connection string's Data Source names, through
 // Microsoft.Data.Sqlite. User ID and Password are taken and not checked, since SQLite has no logins.
+using System;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
 
@@ -38,7 +39,7 @@ namespace Oracle.ManagedDataAccess.Client
         }
     }
 
-    public class OracleCommand
+    public class OracleCommand : IDisposable
     {
         private readonly SqliteCommand command;
 
@@ -59,9 +60,14 @@ namespace Oracle.ManagedDataAccess.Client
         {
             return new OracleDataReader(command.ExecuteReader());
         }
+
+        public void Dispose()
+        {
+            command.Dispose();
+        }
     }
 
-    public class OracleDataReader
+    public class OracleDataReader : IDisposable
     {
         private readonly SqliteDataReader reader;
 
@@ -86,6 +92,11 @@ namespace Oracle.ManagedDataAccess.Client
         public void Close()
         {
             reader.Close();
+        }
+
+        public void Dispose()
+        {
+            reader.Dispose();
         }
     }
 }
