@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -231,8 +230,6 @@ namespace QuavoVel
                         }
                     }
                 }
-                ((IEnumerator)ProcTrackByProcId.GetEnumerator()).Reset();
-
             }
             catch (Exception ex)
             {
