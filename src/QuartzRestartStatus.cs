@@ -158,7 +158,7 @@ namespace QuavoVel
                         {
                             // GetProcessById throws when no process has this id, so reaching the
                             // next line means the recorded process is alive.
-                            Process proc = Process.GetProcessById(procId);
+                            Process.GetProcessById(procId);
                             procRunning = true;
                         }
                         catch
@@ -220,7 +220,7 @@ namespace QuavoVel
                         {
                             try
                             {
-                                Process proc = Process.GetProcessById(procId);
+                                Process.GetProcessById(procId);
                                 returnCode = Math.Max(returnCode, (int)ReturnCode.BLOCKING_COMMAND_RUNNING);
                             }
                             catch
