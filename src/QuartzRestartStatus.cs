@@ -101,7 +101,7 @@ namespace QuavoVel
                 retVal = true;
                 // The CIMSYNCPKBF cube takes no type argument, so it needs exactly four arguments.
                 // Other cubes take four, or five with a type.
-                if ((args[2].ToUpper() == "CIMSYNCPKBF"))
+                if (args[2].ToUpper() == "CIMSYNCPKBF")
                 {
                     if (args.Length != 4)
                     {
@@ -234,7 +234,7 @@ namespace QuavoVel
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                returnCode = ((int)ReturnCode.CANNOT_DETERMINE);
+                returnCode = (int)ReturnCode.CANNOT_DETERMINE;
             }
             finally
             {
