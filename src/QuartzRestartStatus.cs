@@ -270,8 +270,8 @@ namespace QuavoVel
                     procId = Convert.ToInt32(reader["PROCID"]);
                     // A DBNull value turns into an empty string through ToString, so both null
                     // forms end up as empty text.
-                    infoText = ((reader["INFOTEXT"] == null) ? string.Empty : reader["INFOTEXT"].ToString());
-                    infoID = ((reader["INFOID"] == null) ? string.Empty : reader["INFOID"].ToString());
+                    infoText = (reader["INFOTEXT"] == null) ? string.Empty : reader["INFOTEXT"].ToString();
+                    infoID = (reader["INFOID"] == null) ? string.Empty : reader["INFOID"].ToString();
 
                     Dictionary<string, Dictionary<string, string>> procTrackByProcName = new Dictionary<string, Dictionary<string, string>>();
                     Dictionary<string, string> procTrackData = new Dictionary<string, string>();
