@@ -168,17 +168,11 @@ namespace QuavoVel
 
                         Dictionary<string, string> procTrackData = ProcTrackByProcId[procId][command];
 
-                        bool isSameType = false;
                         // The argument type is upper-cased, but the stored type is the JOBNAME
                         // text exactly as read, so they match only if that text is stored
                         // upper-case. With no fifth argument, type is empty and matches only
                         // entries that never had a JOBNAME row.
                         if (procTrackData["type"] == type)
-                        {
-                            isSameType = true;
-                        }
-
-                        if (isSameType)
                         {
                             // if same type, it is a restart that applies to me
                             if (procRunning)
