@@ -10,12 +10,12 @@ namespace QuavoVel
 {
     internal class QuartzRestartStatus
     {
+        /// <summary>
+        /// Negative codes mean the status could not be found. Positive codes are the statuses
+        /// the scheduler acts on.
+        /// </summary>
         enum ReturnCode
         {
-            /// <summary>
-            /// Negative codes mean the status could not be found. Positive codes are the statuses
-            /// the scheduler acts on.
-            /// </summary>
             ARGUMENT_MISSING = -9002,
             CANNOT_DETERMINE = -9001,
             NO_RESTART_PENDING = 9000,
